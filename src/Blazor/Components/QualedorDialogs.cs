@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Qualedor.Blazor.Components.Base;
+using Qualedor.Blazor.Components.Html;
+using Qualedor.Blazor.Extensions;
+using Qualedor.Blazor.Extensions.Enums;
+using Qualedor.Blazor.Extensions.Models;
+using Qualedor.Blazor.Services;
+using ComponentReference = Qualedor.Blazor.Components.Helpers.ComponentReference<Qualedor.Blazor.Components.Helpers.ComponentReferenceName>;
+using Microsoft.AspNetCore.Components;
+using Qualedor.Utils;
+
+namespace Qualedor.Blazor.Components
+{
+    public partial class QualedorDialogs : QualedorComponentBase
+    {
+        [Parameter]
+        public bool ShowBottomBar { get; set; } = true;
+        public QualedorDialogService Service { get; set; }
+        protected override void OnInitialized()
+        {
+            ParentPage.QualedorDialogService.DialogComponent = this;
+            Service = ParentPage.QualedorDialogService;
+            base.OnInitialized();
+        }
+        protected override async Task OnAfterRenderAsync(bool firstRender)
+        {
+            await base.OnAfterRenderAsync(firstRender);
+            bool shouldRender = false;
+            if (Service.Dialogs != null)
+            {
+                for (int i = 0; i < Service.Dialogs.Count; i++)
+                {
+                    QualedorDialog dialogObj = Service.Dialogs[i];
+                    ElementReference dialog = dialogObj.Element;
+                    if (CSUtils.NullableEquals(dialog, default(ElementReference)))
+                    {
+                        shouldRender = true;
+                    }
+                    else
+                    {
+                        if (dialogObj.InitializationInfo.ResizeInitialized && dialogObj.State == DialogState.Maximized)
+                        {
+                            await JS.Call("removeDialogResizable", dialog);
+                            dialogObj.InitializationInfo.ResizeInitialized = false;
+                        }
+                        else if (!dialogObj.InitializationInfo.ResizeInitialized && dialogObj.State != DialogState.Maximized)
+                        {
+                            await JS.Call("makeDialogResizable", dialog);
+                            dialogObj.InitializationInfo.ResizeInitialized = true;
+                        }
+                        if (!dialogObj.InitializationInfo.DragInitialized)
+                        {
+                            await JS.Call("makeDialogDraggable", dialog, dialogObj.Id.ToString());
+                            dialogObj.InitializationInfo.DragInitialized = true;
+                        }
+                        if (!dialogObj.InitializationInfo.ClickInitialized)
+                        {
+                            await JS.Call("initDialogClick", dialog, dialogObj.Id.ToString());
+                            dialogObj.InitializationInfo.ClickInitialized = true;
+                        }
+                        if (!dialogObj.InitializationInfo.PositionInitialized)
+                        {
+                            await JS.Call("resizeAndCenterDialog", dialog);
+                            switch (dialogObj.Options.InitialState)
+                            {
+                                case DialogState.Minimized: MinimizeDialog(dialogObj); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
+                                case DialogState.Maximized: MaximizeDialog(dialogObj); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
+                                default: await JS.Call("makeDialogVisible", dialog); break;
+                            }
+                            dialogObj.InitializationInfo.PositionInitialized = true;
+                        }
+                        if (!dialogObj.InitializationInfo.DialogFocused)
+                        {
+                            if (!dialogObj.InitializationInfo.DialogInitialized || dialogObj.Options.Blocking == true)
+                            {
+                                JS.Focus(dialog);
+                                dialogObj.InitializationInfo.DialogFocused = true;
+                                if (!dialogObj.InitializationInfo.DialogInitialized)
+                                {
+                                    dialogObj.InitializationInfo.DialogInitialized = true;
+                                    dialogObj.OnDialogInitialized();
+                                }
+                            }
+                        }
+                        QualedorDialog lastDialog = Service.Dialogs.OrderBy(d => d.ZIndex).LastOrDefault(d => d.IsShown);
+                        if (lastDialog != null && lastDialog.InitializationInfo.DialogFocused && !lastDialog.InitializationInfo.ButtonFocused)
+                        {
+                            if (lastDialog.FocusedButtonIndex != null)
+                            {
+                                List<QualedorDialogButton> buttons = lastDialog.Buttons;
+                                if (buttons != null)
+                                {
+                                    int buttonIndex = lastDialog.FocusedButtonIndex.Value;
+                                    buttonIndex = Math.Max(buttonIndex, 0);
+                                    buttonIndex = Math.Min(buttonIndex, buttons.Count - 1);
+                                    QualedorDialogButton button = buttons[buttonIndex];
+                                    if (button != null)
+                                    {
+                                        if (!CSUtils.NullableEquals(button.Element, default(ElementReference)))
+                                        {
+                                            JS.Focus(button.Element);
+                                            lastDialog.InitializationInfo.ButtonFocused = true;
+                                        }
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                lastDialog.InitializationInfo.ButtonFocused = true;
+                            }
+                        }
+                    }
+                }
+                if (shouldRender)
+                {
+                    Render();
+                }
+            }
+        }
+        public void MaximizeDialog(QualedorDialog dialog, bool force = false)
+        {
+            if (force || (dialog.Options.MaximizeButtonEnabled ?? false))
+            {
+                dialog.State = dialog.State == DialogState.Maximized ? DialogState.Normal : DialogState.Maximized;
+                if (dialog.State == DialogState.Maximized)
+                {
+                    Service.BringDialogToFront(dialog);
+                }
+                RenderWithoutContent();
+            }
+        }
+        public void MinimizeDialog(QualedorDialog dialog)
+        {
+            if (dialog.Options.MinimizeButtonEnabled ?? false)
+            {
+                dialog.State = DialogState.Minimized;
+                RenderWithoutContent();
+            }
+        }
+        private void HandleTitlebarDoubleClick(QualedorDialog dialog, JSMouseEventInfo e)
+        {
+            MaximizeDialog(dialog);
+        }
+        private void HandleMinimizeButtonClick(QualedorDialog dialog, JSMouseEventInfo e)
+        {
+            MinimizeDialog(dialog);
+        }
+        private void HandleMaximizeButtonClick(QualedorDialog dialog, JSMouseEventInfo e)
+        {
+            MaximizeDialog(dialog);
+        }
+        private void HandleCloseButtonClick(QualedorDialog dialog, JSMouseEventInfo e)
+        {
+            if (dialog.Options.CloseButtonEnabled ?? false)
+            {
+                Service.Close(dialog, true);
+            }
+        }
+        public void RenderWithoutContent()
+        {
+            Render(contentReferenceNames: Service.Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
+        }
+    }
+}
