@@ -8,7 +8,6 @@ using Qualedor.Blazor.Extensions;
 using Qualedor.Blazor.Extensions.Enums;
 using Qualedor.Blazor.Extensions.Models;
 using Qualedor.Blazor.Services;
-using ComponentReference = Qualedor.Blazor.Components.Helpers.ComponentReference<Qualedor.Blazor.Components.Helpers.ComponentReferenceName>;
 using Microsoft.AspNetCore.Components;
 using Qualedor.Utils;
 
@@ -124,7 +123,7 @@ namespace Qualedor.Blazor.Components
         {
             if (force || (dialog.Options.MaximizeButtonEnabled ?? false))
             {
-                dialog.State = dialog.State == DialogState.Maximized ? DialogState.Normal : DialogState.Maximized;
+                dialog.State = dialog.State == DialogState.Maximized ? DialogState.Default : DialogState.Maximized;
                 if (dialog.State == DialogState.Maximized)
                 {
                     Service.BringDialogToFront(dialog);
@@ -161,7 +160,7 @@ namespace Qualedor.Blazor.Components
         }
         public void RenderWithoutContent()
         {
-            Render(contentReferenceNames: Service.Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
+            Render(skipComponentsAndTheirChildren: Service.Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
         }
     }
 }

@@ -1,7 +1,4 @@
 using Qualedor.Blazor.Components.Base;
-using Qualedor.Blazor.Components.Bootstrap;
-using Qualedor.Blazor.Components.Bootstrap.Enums;
-using Qualedor.Blazor.Components.Bootstrap.Models;
 using Qualedor.Blazor.Components.Html;
 using Qualedor.Blazor.Extensions;
 using Qualedor.Blazor.Services;

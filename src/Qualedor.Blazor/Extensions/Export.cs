@@ -35,7 +35,7 @@ namespace Qualedor.Blazor.Extensions
                 string tempDataDirectory = $"{baseDirectory}Exports/";
                 string fileName = $"{reportName}-{DateTime.Now:dd-MM-yyyy HH.mm.ss}";
 
-                bool printSuccessful = grid.Print(fileName: fileName, directory: tempDataDirectory, sheetName: "report",
+                bool printSuccessful = grid.Print(fileName: fileName, path: tempDataDirectory, sheetName: "report",
                     headerProperties: new Models.ExcelExportHeaderProperties()
                     {
                         Text = $"{reportTitle} \n" +
@@ -50,7 +50,7 @@ namespace Qualedor.Blazor.Extensions
                         BoldText = true,
                         HorizontalAlignment = XLAlignmentHorizontalValues.Left
                     },
-                    printType: printType);
+                    printTypes: printType);
                 if (printSuccessful)
                 {
                     string fileExtension = ".xlsx";

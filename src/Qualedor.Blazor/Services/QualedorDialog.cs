@@ -1,6 +1,5 @@
 using Qualedor.Blazor.Components.Base;
 using Qualedor.Blazor.Components.Html;
-using Qualedor.Utils.Base.Enums;
 using Microsoft.AspNetCore.Components;
 
 namespace Qualedor.Blazor.Services;
@@ -77,7 +76,7 @@ public class QualedorDialog
 
     public int ZIndex {  get; set; } = 1;
 
-    public bool IsShown => State == DialogState.Normal || State == DialogState.Maximized;
+    public bool IsShown => State == DialogState.Default || State == DialogState.Maximized;
 
     public object Result { get; set; }
 

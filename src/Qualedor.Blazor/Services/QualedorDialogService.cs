@@ -49,7 +49,7 @@ public class QualedorDialogService
         var max = Dialogs.Count > 0 ? Dialogs.Select(d => d.ZIndex).OrderByDescending(i => i).First() + 1 : 1;
         dialog.ZIndex = max;
         NormalizeZIndexes();
-        DialogComponent?.Render(zIndexArray: Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
+        DialogComponent?.Render(skipComponentsAndTheirChildren: Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
     }
 
     private void NormalizeZIndexes()
@@ -216,7 +216,7 @@ public class QualedorDialogService
         if (layoutService?.DialogComponent is { } dialogs)
         {
             dialogs.Render(
-                zIndexArray: layoutService.Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
+                skipComponentsAndTheirChildren: layoutService.Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
         }
     }
 
@@ -453,7 +453,7 @@ public class QualedorDialogService
 
         NormalizeZIndexes();
 
-        DialogComponent?.Render(zIndexArray: Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
+        DialogComponent?.Render(skipComponentsAndTheirChildren: Dialogs.Select(d => d?.ContentWrapper?.ComponentId).ToArray());
 
         RenderLayoutPage();
 
@@ -531,7 +531,7 @@ public class QualedorDialogService
 
     public Func<QualedorDialog, List<QualedorDialogButton>> GetButtonSetFunc(QualedorDialogButtonSet buttonSet, ButtonAlignment buttonAlignment = ButtonAlignment.Center, string[]? contentStringOverrides = null)
     {
-        if (buttonSet == QualedorDialogButtonSet.None)
+        if (buttonSet == QualedorDialogButtonSet.Empty)
         {
             return dialog => [];
         }

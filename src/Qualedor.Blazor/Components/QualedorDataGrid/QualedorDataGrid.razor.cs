@@ -314,8 +314,8 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
                     Cell   = cell
                 };
 
-                Selection?.Row?.RowComponent?.Render(priority: 2);
-                previousSelection?.Row?.RowComponent?.Render(priority: 2);
+                Selection?.Row?.RowComponent?.Render();
+                previousSelection?.Row?.RowComponent?.Render();
 
                 OnSelectionChanged?.Invoke(previousSelection);
             }
@@ -560,7 +560,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
         {
             if (VisibleColumns is {Count: > 0})
             {
-                double tableWidth = await JS.Call<double>("getElementWidth", WrapperComponent.MainElement);
+                double tableWidth = await JS.GetElementCalculatedWidth(WrapperComponent.MainElement);
 
                 List<string> minWidths = VisibleColumns.Where(column => column.MinWidth.Type != ColumnWidthType.Remaining && (column.MinWidth.Type != ColumnWidthType.Default || DefaultColumnMinWidth.Type != ColumnWidthType.Remaining)).Select(column =>
                 {
@@ -746,7 +746,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
 
                 if (updateSelection)
                 {
-                    if (VisibleData == null || !VisibleData.Any(x => x.ItemReference.NullableEquals(Selection?.Row?.ItemReference)))
+                    if (VisibleData == null || !VisibleData.Any(x => x.ItemReference.NullableEquals(Selection?.Row == null ? null : Selection.Row.ItemReference)))
                     {
                         SelectionReference previousSelection = Selection;
                         if (VisibleData != null && VisibleData.Count > 0)
