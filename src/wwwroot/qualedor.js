@@ -141,7 +141,8 @@
     // Grid
 
     window.initColumnResizers = function (table) {
-        for (const header of table?.querySelectorAll('thead tr:first-child > th') ?? []) {
+        if (!(table instanceof Element)) return;
+        for (const header of table.querySelectorAll('thead tr:first-child > th')) {
             if (header.querySelector(':scope > .qualedor-column-resizer')) continue;
             const grip = document.createElement('div');
             grip.className = 'qualedor-column-resizer';
@@ -163,7 +164,7 @@
         }
     };
     window.setTableWidth = function (table, width) {
-        if (table) table.style.width = width ?? '';
+        if (table instanceof Element) table.style.width = width ?? '';
     };
     function setStyles(property, elements, values) {
         elements.forEach((element, i) => element.style[property] = values[i] ?? '');

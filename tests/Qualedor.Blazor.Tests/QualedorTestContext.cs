@@ -32,6 +32,9 @@ public abstract class QualedorTestContext : BunitContext
         return cut;
     }
 
+    /// <summary>Runs the callback as the browser's call would, on the renderer, and surfaces its exceptions.</summary>
+    protected static void Dispatch(IRenderedComponent<TestLayout> cut, Action callback) => cut.InvokeAsync(callback).GetAwaiter().GetResult();
+
     /// <summary>The rendered Html component whose element matches the selector.</summary>
     protected static T Html<T>(IRenderedComponent<TestLayout> cut, string selector) where T : QualedorHtmlComponentBase =>
         cut.FindComponents<T>().First(c => c.Nodes.OfType<IElement>().FirstOrDefault()?.Matches(selector) == true).Instance;
@@ -49,13 +52,13 @@ public abstract class QualedorTestContext : BunitContext
     }
 
     protected void Mouse(IRenderedComponent<TestLayout> cut, QualedorComponentBase target, string type, int button = 0) =>
-        cut.InvokeAsync(() => JSEventService.OnElementMouseEventCallback(Ids(target), ["type", "button", "buttons"], [type, button.ToString(), type == "mousedown" ? "1" : "0"]));
+        Dispatch(cut, () => JSEventService.OnElementMouseEventCallback(Ids(target), ["type", "button", "buttons"], [type, button.ToString(), type == "mousedown" ? "1" : "0"]));
 
     protected void Key(IRenderedComponent<TestLayout> cut, QualedorComponentBase target, string type, string key, bool shift = false) =>
-        cut.InvokeAsync(() => JSEventService.OnElementKeyboardEventCallback(Ids(target), ["type", "key", "shiftKey", "altKey", "ctrlKey"], [type, key, shift ? "true" : "false", "false", "false"]));
+        Dispatch(cut, () => JSEventService.OnElementKeyboardEventCallback(Ids(target), ["type", "key", "shiftKey", "altKey", "ctrlKey"], [type, key, shift ? "true" : "false", "false", "false"]));
 
     protected void Change(IRenderedComponent<TestLayout> cut, QualedorComponentBase target, string type, string value) =>
-        cut.InvokeAsync(() => JSEventService.OnElementChangeEventCallback(Ids(target), ["type", "value"], [type, value]));
+        Dispatch(cut, () => JSEventService.OnElementChangeEventCallback(Ids(target), ["type", "value"], [type, value]));
 
     /// <summary>focus or blur; the related target's id and the index of the innermost element that holds it too.</summary>
     protected void Focus(IRenderedComponent<TestLayout> cut, QualedorComponentBase target, string type, QualedorComponentBase related = null)
@@ -69,6 +72,6 @@ public abstract class QualedorTestContext : BunitContext
             keys.AddRange(["relatedTarget", "relatedTargetCallbackQueueIndex"]);
             values.AddRange([relatedIds[0], Array.FindIndex(ids, relatedIds.Contains).ToString()]);
         }
-        cut.InvokeAsync(() => JSEventService.OnElementEventCallback(ids, keys.ToArray(), values.ToArray()));
+        Dispatch(cut, () => JSEventService.OnElementEventCallback(ids, keys.ToArray(), values.ToArray()));
     }
 }

@@ -24,11 +24,12 @@ public class JSEventInfo
     public QualedorComponentBase Sender { get; set; }
 
     /// <summary>
-    /// Ends the walk: no component further out gets the event.
+    /// Ends the walk: no component further out gets the event (the current item stays).
     /// </summary>
     public void StopPropagation()
     {
-        CallStackIndex = CallStack.Count;
+        if (CallStackIndex < CallStack.Count)
+            CallStack.RemoveRange(CallStackIndex + 1, CallStack.Count - CallStackIndex - 1);
     }
 
     /// <summary>
