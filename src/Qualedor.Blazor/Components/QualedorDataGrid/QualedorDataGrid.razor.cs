@@ -15,6 +15,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.JSInterop;
+using Radzen.Blazor;
 
 namespace Qualedor.Blazor.Components.QualedorDataGrid
 {
@@ -209,6 +210,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             if (!elementResizeAttached && LayoutPage != null)
             {
                 LayoutPage.JSEventService.ElementResize += OnElementResize;
+                LayoutPage.JSEventService.WindowResize += OnWindowResize;
                 elementResizeAttached                    =  true;
             }
 
@@ -530,6 +532,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
         private async void OnColumnVisibleChanged(Column column, ChangeEventArgs args)
         {
             column.IsVisible = (bool)args.Value;
+            TableComponent.Render("Column visibility changed");
             await ResizeVisibleColumns();
         }
         private async void OnWindowResize(double windowWidth, double windowHeight)
@@ -939,7 +942,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
         private void BuildGridContent(RenderTreeBuilder builder)
         {
             builder.OpenElement(0, "div");
-            builder.AddAttribute(1, "hidden");
+            if (!columnSettingsOpen) builder.AddAttribute(1, "hidden");
             builder.AddAttribute(2, "style", "position: fixed; top: 50%; left: 50%; background-color: white; z-index: 1002; overflow: auto; width: 400px; height: 400px; margin-left: -200px; margin-top: -200px; display: " + (columnSettingsOpen ? "block" : "none"));
             builder.OpenElement(3, "ul");
             builder.AddAttribute(4, "ondragover", "event.preventDefault();");
@@ -1261,18 +1264,17 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             builder.AddComponentParameter(1, "Style", "display: inline-block; padding-left: 7px");
             builder.AddComponentParameter(2, "ChildContent", (RenderFragment)(pageSize =>
             {
-                pageSize.OpenElement(0, "RadzenLabel");
+                pageSize.OpenComponent<RadzenLabel>(0);
                 pageSize.AddAttribute(1, "style", "width: 9em; height: auto; overflow: visible; white-space: nowrap;");
                 pageSize.AddAttribute(2, "Text", "Брой на страница:");
-                pageSize.CloseElement();
+                pageSize.CloseComponent();
                 pageSize.AddMarkupContent(3, " ");
-                pageSize.OpenElement(4, "RadzenNumeric");
+                pageSize.OpenComponent<RadzenNumeric<int?>>(4);
                 pageSize.AddAttribute(5, "style", "width: 6em; overflow: visible;");
                 pageSize.AddAttribute(6, "Placeholder", "Всички");
-                pageSize.AddAttribute(7, "TValue", "int?");
                 pageSize.AddAttribute(8, "Value", (object)PageSizeInternal);
-                pageSize.AddAttribute(9, "ValueChanged", "(args) => { PageSizeInternal = (args.HasValue && args.Value >= 0) ? args.Value : null; LoadPage(CurrentPage); }");
-                pageSize.CloseElement();
+                pageSize.AddAttribute(9, "ValueChanged", EventCallback.Factory.Create<int?>(this, args => { PageSizeInternal = (args.HasValue && args.Value >= 0) ? args.Value : null; LoadPage(CurrentPage); }));
+                pageSize.CloseComponent();
             }));
             builder.CloseComponent();
 
@@ -1324,10 +1326,10 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             builder.AddComponentParameter(7, "Style", "display: inline-block");
             builder.AddComponentParameter(8, "ChildContent", (RenderFragment)(pageChoice =>
             {
-                pageChoice.OpenElement(0, "RadzenLabel");
+                pageChoice.OpenComponent<RadzenLabel>(0);
                 pageChoice.AddAttribute(1, "style", "width: 6em; height: auto; overflow: visible;");
                 pageChoice.AddAttribute(2, "Text", "Страница:");
-                pageChoice.CloseElement();
+                pageChoice.CloseComponent();
                 pageChoice.AddMarkupContent(3, " ");
                 pageChoice.OpenComponent<Div>(4);
                 pageChoice.AddComponentParameter(5, "Style", "display: inline-block");
@@ -1350,6 +1352,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
                     input.CloseComponent();
                 }));
                 pageChoice.CloseComponent();
+                AddPageButton(pageChoice, 11, false, OpenColumnSettings, "⚙");
             }));
             builder.CloseComponent();
         }
