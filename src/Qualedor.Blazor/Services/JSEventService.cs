@@ -108,9 +108,6 @@ public class JSEventService : IDisposable
     [JSInvokable("JSEvents.OnElementEventCallback")]
     public static void OnElementEventCallback(string[] ids, string[] argKeys, string[] argValues)
     {
-        var args = new JSEventArgs();
-        ParseArgs(args, argKeys, argValues);
-
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
@@ -119,6 +116,10 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
+                    // Each handler gets its own arguments: handling takes the related target out of them
+                    var args = new JSEventArgs();
+                    ParseArgs(args, argKeys, argValues);
+
                     var info = new JSEventInfo 
                     {
                         InitialEvent = ParseEventType(args.Type),
@@ -135,9 +136,6 @@ public class JSEventService : IDisposable
     [JSInvokable("JSEvents.OnElementMouseEventCallback")]
     public static void OnElementMouseEventCallback(string[] ids, string[] argKeys, string[] argValues)
     {
-        var args = new JSMouseEventArgs();
-        ParseArgs(args, argKeys, argValues);
-
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
@@ -146,6 +144,10 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
+                    // Each handler gets its own arguments: handling takes the related target out of them
+                    var args = new JSMouseEventArgs();
+                    ParseArgs(args, argKeys, argValues);
+
                     var info = new JSMouseEventInfo
                     {
                         InitialEvent = ParseEventType(args.Type),
@@ -162,9 +164,6 @@ public class JSEventService : IDisposable
     [JSInvokable("JSEvents.OnElementKeyboardEventCallback")]
     public static void OnElementKeyboardEventCallback(string[] ids, string[] argKeys, string[] argValues)
     {
-        var args = new JSKeyboardEventArgs();
-        ParseArgs(args, argKeys, argValues);
-
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
@@ -173,6 +172,10 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
+                    // Each handler gets its own arguments: handling takes the related target out of them
+                    var args = new JSKeyboardEventArgs();
+                    ParseArgs(args, argKeys, argValues);
+
                     var info = new JSKeyboardEventInfo
                     {
                         InitialEvent = ParseEventType(args.Type),
@@ -189,9 +192,6 @@ public class JSEventService : IDisposable
     [JSInvokable("JSEvents.OnElementChangeEventCallback")]
     public static void OnElementChangeEventCallback(string[] ids, string[] argKeys, string[] argValues)
     {
-        var args = new JSChangeEventArgs();
-        ParseArgs(args, argKeys, argValues);
-
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
@@ -200,6 +200,10 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
+                    // Each handler gets its own arguments: handling takes the related target out of them
+                    var args = new JSChangeEventArgs();
+                    ParseArgs(args, argKeys, argValues);
+
                     var info = new JSChangeEventInfo
                     {
                         InitialEvent = ParseEventType(args.Type),
