@@ -95,6 +95,7 @@
     };
     window.scrollIntoView = element => element?.scrollIntoView({ block: 'nearest' });
     window.scrollParentToChild = function (parent, child) {
+        if (!(parent instanceof Element) || !(child instanceof Element)) return;
         const parentRect = parent.getBoundingClientRect();
         const childRect = child.getBoundingClientRect();
         if (childRect.top < parentRect.top) parent.scrollTop -= parentRect.top - childRect.top;

@@ -214,7 +214,7 @@ namespace Qualedor.Blazor.Components
         protected virtual void HandleOnWrapperFocusIn(JSEventInfo e)
         {
             _focused = true;
-            UpdateDisplayValue(true);
+            Render("Focus in");
             HandleFocusInEvent(e);
         }
 
