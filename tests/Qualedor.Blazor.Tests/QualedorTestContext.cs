@@ -5,8 +5,6 @@ using Qualedor.Blazor.Components.Base;
 using Qualedor.Blazor.Services;
 using Radzen;
 
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Qualedor.Blazor.Tests;
 
 /// <summary>
@@ -17,6 +15,7 @@ public abstract class QualedorTestContext : BunitContext
     protected QualedorTestContext()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
+        JSEventService.Instances.Clear();
         Services.AddRadzenComponents();
     }
 
