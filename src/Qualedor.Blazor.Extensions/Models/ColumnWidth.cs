@@ -3,9 +3,9 @@ using Qualedor.Blazor.Extensions.Enums;
 namespace Qualedor.Blazor.Extensions.Models;
 
 /// <summary>
-/// A grid column's width: Value is a percent (double) for PercentOfTable and Remaining, a CSS width (string) for Specified.
+/// A grid column's width, compared by value: Value is a percent (double) for PercentOfTable and Remaining, a CSS width (string) for Specified.
 /// </summary>
-public class ColumnWidth
+public record ColumnWidth
 {
     public ColumnWidthType Type { get; set; }
     public object Value { get; set; }
