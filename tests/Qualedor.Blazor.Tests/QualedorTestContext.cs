@@ -34,6 +34,23 @@ public abstract class QualedorTestContext : BunitContext
     /// <summary>Runs the callback as the browser's call would, on the renderer, and surfaces its exceptions.</summary>
     protected static void Dispatch(IRenderedComponent<TestLayout> cut, Action callback) => cut.InvokeAsync(callback).GetAwaiter().GetResult();
 
+    /// <summary>Retries the assertion for up to two seconds, for what happens on a timer without rendering.</summary>
+    protected static void Eventually(Action assertion)
+    {
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                assertion();
+                return;
+            }
+            catch (Xunit.Sdk.XunitException) when (tries < 100)
+            {
+                Thread.Sleep(20);
+            }
+        }
+    }
+
     /// <summary>The rendered Html component whose element matches the selector.</summary>
     protected static T Html<T>(IRenderedComponent<TestLayout> cut, string selector) where T : QualedorHtmlComponentBase =>
         cut.FindComponents<T>().First(c => c.Nodes.OfType<IElement>().FirstOrDefault()?.Matches(selector) == true).Instance;
