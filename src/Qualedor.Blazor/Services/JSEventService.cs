@@ -144,7 +144,6 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
-                    // Each handler gets its own arguments: handling takes the related target out of them
                     var args = new JSMouseEventArgs();
                     ParseArgs(args, argKeys, argValues);
 
@@ -172,7 +171,6 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
-                    // Each handler gets its own arguments: handling takes the related target out of them
                     var args = new JSKeyboardEventArgs();
                     ParseArgs(args, argKeys, argValues);
 
@@ -200,7 +198,6 @@ public class JSEventService : IDisposable
                 var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
-                    // Each handler gets its own arguments: handling takes the related target out of them
                     var args = new JSChangeEventArgs();
                     ParseArgs(args, argKeys, argValues);
 
