@@ -7,6 +7,7 @@
     const changeEvents = ['input', 'change'];
     const otherEvents = ['focus', 'blur', 'dragstart', 'dragend', 'dragover', 'drop'];
     const argNames = ['button', 'buttons', 'key', 'code', 'altKey', 'ctrlKey', 'shiftKey', 'metaKey'];
+    const allEvents = [...mouseEvents, ...keyboardEvents, ...changeEvents, ...otherEvents];
 
     // The id of a Blazor element reference (attribute _bl_<id>), "body" for document.body
     function elementId(element) {
@@ -57,14 +58,14 @@
 
     window.attachDocumentEventListeners = function () {
         window.detachDocumentEventListeners();
-        for (const type of [...mouseEvents, ...keyboardEvents, ...changeEvents, ...otherEvents]) {
+        for (const type of allEvents) {
             document.addEventListener(type, onEvent, true);
         }
         window.addEventListener('resize', onWindowResize);
     };
 
     window.detachDocumentEventListeners = function () {
-        for (const type of [...mouseEvents, ...keyboardEvents, ...changeEvents, ...otherEvents]) {
+        for (const type of allEvents) {
             document.removeEventListener(type, onEvent, true);
         }
         window.removeEventListener('resize', onWindowResize);

@@ -142,10 +142,11 @@ namespace Qualedor.Blazor.Components
                 return value is string ? (DateTime.TryParse(text, CultureInfo.InvariantCulture, out var date) ? date : null) : value;
             if (Type != InputType.Number)
                 return value?.ToString();
-            if (value == null || text != null && !decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out _))
+            var number = 0m;
+            if (value == null || text != null && !decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out number))
                 return null;
+            if (text == null) number = Convert.ToDecimal(value);
 
-            var number = text != null ? decimal.Parse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture) : Convert.ToDecimal(value);
             if (MinValue != null) number = Math.Max(number, Convert.ToDecimal(MinValue));
             if (MaxValue != null) number = Math.Min(number, Convert.ToDecimal(MaxValue));
             return number;
