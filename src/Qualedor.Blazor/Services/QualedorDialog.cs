@@ -144,6 +144,8 @@ public class QualedorDialogOptions
 
     public bool? HasMinimizeButton { get; set; }
     public bool? MinimizeButtonEnabled { get; set; }
+
+    public QualedorDialogOptions Copy() => (QualedorDialogOptions)MemberwiseClone();
 }
 
 public class QualedorDialogInitializationInfo

@@ -95,7 +95,7 @@ public class QualedorDialogService
         {
             Service = this,
             ParentId = parentId,
-            Options = options ?? new(),
+            Options = options?.Copy() ?? new(),
             ButtonsFunc = buttonsFunc,
             FocusedButtonIndex = focusedButtonIndex
         };
@@ -148,7 +148,7 @@ public class QualedorDialogService
         {
             Service = this,
             ParentId = parentId,
-            Options = options ?? new(),
+            Options = options?.Copy() ?? new(),
             ZIndex = max,
             ButtonsFunc = buttonsFunc,
             FocusedButtonIndex = focusedButtonIndex
@@ -317,7 +317,7 @@ public class QualedorDialogService
         {
             Service = this,
             ParentId = parentId,
-            Options = options ?? new()
+            Options = options?.Copy() ?? new()
         };
 
         dialog.Options.TitleString ??= title;
@@ -380,7 +380,7 @@ public class QualedorDialogService
         QualedorDialogOptions? options = null,
         Func<QualedorDialog, List<QualedorDialogButton>>? buttonsFunc = null, int? focusedButtonIndex = 0)
     {
-        options ??= new();
+        options = options?.Copy() ?? new();
 
         options.TitleString ??= title;
         options.ContentString ??= text;
