@@ -66,7 +66,7 @@ namespace Qualedor.Blazor.Components
                 content.OpenComponent<Div>(3);
                 content.AddComponentParameter(4, "Style",
                     $"width: 100%;" +
-                    $"white-space: nowrap;" +
+                    $"white-space: {(Lines == 1 ? "nowrap" : "normal")};" +
                     $"line-clamp: {Lines};" +
                     $"-webkit-line-clamp: {Lines};" +
                     $"overflow: hidden;" +

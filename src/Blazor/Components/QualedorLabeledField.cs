@@ -38,7 +38,7 @@ namespace Qualedor.Blazor.Components
         private string GetLabelSm() => LabelSm ?? Label?.TextSm ?? GetLabelMd();
         private string GetLabelMd() => LabelMd ?? Label?.TextMd ?? GetLabelLg();
         private string GetLabelLg() => LabelLg ?? Label?.TextLg ?? GetLabelXl();
-        private string GetLabelXl() => LabelXl ?? Label?.TextXl ?? Label?.TextDefault;
+        private string GetLabelXl() => LabelXl ?? Label?.TextXl ?? Label?.TextDefault ?? LabelDefault;
 
         protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
