@@ -109,7 +109,13 @@
         frame.style.cssText = 'position: fixed; width: 0; height: 0; border: 0;';
         document.body.appendChild(frame);
         const styles = [...document.querySelectorAll('link[rel="stylesheet"], style')].map(node => node.outerHTML).join('');
-        frame.contentDocument.write(`<html><head><base href="${document.baseURI}">${styles}</head><body>${element.outerHTML}</body></html>`);
+        // Blazor sets an input's value as a property, which outerHTML leaves out: the copy carries it as an attribute
+        const copy = element.cloneNode(true), inputs = element.querySelectorAll('input');
+        copy.querySelectorAll('input').forEach((input, i) => {
+            input.setAttribute('value', inputs[i].value);
+            input.toggleAttribute('checked', inputs[i].checked);
+        });
+        frame.contentDocument.write(`<html><head><base href="${document.baseURI}">${styles}</head><body>${copy.outerHTML}</body></html>`);
         frame.contentDocument.close();
         frame.onload = () => {
             frame.contentWindow.print();

@@ -190,7 +190,7 @@ namespace Qualedor.Blazor.Extensions
 
                         var tbl = ws.Cell(!string.IsNullOrWhiteSpace(headerProperties?.Text) ? headerRows.Length + 1 : 1, 1).InsertTable(dt, true);
                         tbl.Theme = XLTableTheme.None;
-                        int rowCountOfTable = tbl.RowCount();
+                        int rowCountOfTable = tbl.RowCount() + (headerRows?.Length ?? 0);
                         if (!string.IsNullOrWhiteSpace(footerProperties?.Text))
                         {
                             var footerRows = footerProperties?.Text.Split("\n");

@@ -6,12 +6,11 @@ namespace Qualedor.Blazor.Extensions
     public static class Utils
     {
         /// <summary>
-        /// Whether both are delegates with the same method and the same target.
+        /// Whether both are delegates with the same method: a lambda re-created on a render counts as unchanged.
         /// </summary>
         public static bool ActionOrFuncEquals(object a, object b)
         {
-            return a is Delegate first && b is Delegate second
-                   && first.Method == second.Method && ReferenceEquals(first.Target, second.Target);
+            return a is Delegate first && b is Delegate second && first.Method == second.Method;
         }
 
         public static object ValueOf(object obj, string property)

@@ -1016,6 +1016,11 @@ namespace Qualedor.Blazor.Components.Base
             {
                 action?.Invoke();
             }
+
+            if (callStateHasChanged)
+            {
+                await InvokeAsync(StateHasChanged);
+            }
         }
         #endregion
 
