@@ -778,6 +778,8 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
                     }
                 }
 
+                if (Selection != null) Selection.Row = VisibleData?.FirstOrDefault(x => x.ItemReference.NullableEquals(Selection.Item));
+
                 if (PageChoiceInputComponent != null)
                 {
                     PageChoiceInputComponent.ResetButtonTimer();
