@@ -310,7 +310,7 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 
 		if (focusedItem == false)
 		{
-			FocusedItem = FilteredItems.FirstOrDefault();
+			FocusedItem = SortedItems.FirstOrDefault();
 			FocusItem();
 		}
 
@@ -368,15 +368,15 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 	{
 		if (FocusedItem.NullableEquals(default(TItem)) || FilteredItems == null)
 		{
-			FocusedItem = FilteredItems == null ? default(TItem) : FilteredItems.FirstOrDefault();
+			FocusedItem = FilteredItems == null ? default(TItem) : SortedItems.FirstOrDefault();
 		}
 		else
 		{
-			var index = FilteredItems.IndexOf(FocusedItem);
+			var index = SortedItems.IndexOf(FocusedItem);
 
 			if (index > 0)
 			{
-				FocusedItem = FilteredItems[index - 1];
+				FocusedItem = SortedItems[index - 1];
 			}
 		}	
 
@@ -386,15 +386,15 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 	{
 		if (FocusedItem.NullableEquals(default(TItem)) || FilteredItems == null)
 		{
-			FocusedItem = FilteredItems == null ? default(TItem) : FilteredItems.FirstOrDefault();
+			FocusedItem = FilteredItems == null ? default(TItem) : SortedItems.FirstOrDefault();
 		}
 		else
 		{
-			var index = FilteredItems.IndexOf(FocusedItem);
+			var index = SortedItems.IndexOf(FocusedItem);
 
-			if (index < FilteredItems.Count - 1)
+			if (index < SortedItems.Count - 1)
 			{
-				FocusedItem = FilteredItems[index + 1];
+				FocusedItem = SortedItems[index + 1];
 			}
 		}
 
@@ -426,7 +426,7 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 
 		if (SelectedItem.NullableEquals(default(TItem)))
 		{
-			FocusedItem = this.FilteredItems == null ? default(TItem) : this.FilteredItems.FirstOrDefault();
+			FocusedItem = this.FilteredItems == null ? default(TItem) : this.SortedItems.FirstOrDefault();
 		}
 		else
 		{
