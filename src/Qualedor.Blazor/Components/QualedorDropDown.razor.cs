@@ -372,11 +372,12 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 		}
 		else
 		{
-			var index = SortedItems.IndexOf(FocusedItem);
+			var sortedItems = SortedItems;
+			var index = sortedItems.IndexOf(FocusedItem);
 
 			if (index > 0)
 			{
-				FocusedItem = SortedItems[index - 1];
+				FocusedItem = sortedItems[index - 1];
 			}
 		}	
 
@@ -390,11 +391,12 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 		}
 		else
 		{
-			var index = SortedItems.IndexOf(FocusedItem);
+			var sortedItems = SortedItems;
+			var index = sortedItems.IndexOf(FocusedItem);
 
-			if (index < SortedItems.Count - 1)
+			if (index < sortedItems.Count - 1)
 			{
-				FocusedItem = SortedItems[index + 1];
+				FocusedItem = sortedItems[index + 1];
 			}
 		}
 
