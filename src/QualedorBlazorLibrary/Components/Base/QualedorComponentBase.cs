@@ -1000,15 +1000,20 @@ namespace Qualedor.Blazor.Components.Base
 
                 await Task.Run(() =>
                 {
-                    action?.Invoke();
-
-                    if (componentLoading)
+                    try
                     {
-                        StopLoading();
+                        action?.Invoke();
                     }
-                    if (pageLoading)
+                    finally
                     {
-                        this.LayoutPage.StopLoading();
+                        if (componentLoading)
+                        {
+                            StopLoading();
+                        }
+                        if (pageLoading)
+                        {
+                            this.LayoutPage.StopLoading();
+                        }
                     }
                 });
             }
