@@ -1098,15 +1098,24 @@ namespace Qualedor.Blazor.Components.Base
 
             parameters.SetParameterProperties(this);
 
+            Task initializedTask = Task.CompletedTask;
             if (!this.initiallized)
             {
                 this.OnInitialized();
-                OnInitializedAsync();
+                initializedTask = OnInitializedAsync();
             }
             OnParametersSet();
-            OnParametersSetAsync();
+            Task parametersSetTask = OnParametersSetAsync();
 
             if (delta)
+            {
+                Render("SetParametersAsync");
+            }
+
+            // Async work of a derived component: its exceptions reach the renderer, and it renders when done
+            bool pending = !initializedTask.IsCompleted || !parametersSetTask.IsCompleted;
+            await Task.WhenAll(initializedTask, parametersSetTask);
+            if (pending)
             {
                 Render("SetParametersAsync");
             }
