@@ -2,11 +2,12 @@ using Qualedor.Blazor.Components.Base;
 using Qualedor.Blazor.Extensions.Enums;
 using Qualedor.Blazor.Extensions.Models;
 using Microsoft.JSInterop;
+using System.Collections.Concurrent;
 
 namespace Qualedor.Blazor.Services;
 public class JSEventService : IDisposable
 {
-    public static Dictionary<string, JSEventService> Instances { get; private set; } = new();
+    public static ConcurrentDictionary<string, JSEventService> Instances { get; private set; } = new();
 
     private readonly string _componentId;
     private readonly string _elementId;
@@ -34,7 +35,7 @@ public class JSEventService : IDisposable
 
 
     private static System.Timers.Timer windowResizeTimer = null;
-    private static Dictionary<string, System.Timers.Timer> elementResizeTimers = new Dictionary<string, System.Timers.Timer>();
+    private static ConcurrentDictionary<string, System.Timers.Timer> elementResizeTimers = new ConcurrentDictionary<string, System.Timers.Timer>();
 
     [JSInvokable("JSEvents.OnWindowResize")]
     public static void OnWindowResize(double windowWidth, double windowHeight)
@@ -46,20 +47,21 @@ public class JSEventService : IDisposable
         }
 
         windowResizeTimer = new System.Timers.Timer(250);
-        windowResizeTimer.Elapsed += (sender, e) => OnWindowResizeTimerElapsed(windowWidth, windowHeight);
+        windowResizeTimer.Elapsed += (sender, e) => OnWindowResizeTimerElapsed((System.Timers.Timer)sender, windowWidth, windowHeight);
         windowResizeTimer.Start();
     }
 
-    public static void OnWindowResizeTimerElapsed(double windowWidth, double windowHeight)
+    public static void OnWindowResizeTimerElapsed(System.Timers.Timer timer, double windowWidth, double windowHeight)
     {
-        windowResizeTimer.Stop();
+        // Its own timer: a newer resize may have replaced the static one already
+        timer.Stop();
 
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                Instances[key].WindowResize?.Invoke(windowWidth, windowHeight);
+                instance.WindowResize?.Invoke(windowWidth, windowHeight);
             }
         }
     }
@@ -74,20 +76,20 @@ public class JSEventService : IDisposable
         }
 
         elementResizeTimers[id] = new System.Timers.Timer(250);
-        elementResizeTimers[id].Elapsed += (sender, e) => OnElementResizeTimerElapsed(id);
+        elementResizeTimers[id].Elapsed += (sender, e) => OnElementResizeTimerElapsed((System.Timers.Timer)sender, id);
         elementResizeTimers[id].Start();
     }
 
-    public static void OnElementResizeTimerElapsed(string id)
+    public static void OnElementResizeTimerElapsed(System.Timers.Timer timer, string id)
     {
-        elementResizeTimers[id].Stop();
+        timer.Stop();
 
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                Instances[key].ElementResize?.Invoke(id);
+                instance.ElementResize?.Invoke(id);
             }
         }
     }
@@ -98,9 +100,9 @@ public class JSEventService : IDisposable
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                Instances[key].ElementFocusChanged?.Invoke(id, gotFocus);
+                instance.ElementFocusChanged?.Invoke(id, gotFocus);
             }
         }
     }
@@ -111,9 +113,8 @@ public class JSEventService : IDisposable
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
                     // Each handler gets its own arguments: handling takes the related target out of them
@@ -139,9 +140,8 @@ public class JSEventService : IDisposable
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
                     var args = new JSMouseEventArgs();
@@ -166,9 +166,8 @@ public class JSEventService : IDisposable
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
                     var args = new JSKeyboardEventArgs();
@@ -193,9 +192,8 @@ public class JSEventService : IDisposable
         var instanceKeys = new List<string>(Instances.Keys);
         foreach (var key in instanceKeys)
         {
-            if (Instances.ContainsKey(key))
+            if (Instances.TryGetValue(key, out var instance))
             {
-                var instance = Instances[key];
                 if (instance.HandlerElementId != null && ids.Contains(instance.HandlerElementId))
                 {
                     var args = new JSChangeEventArgs();
@@ -277,9 +275,9 @@ public class JSEventService : IDisposable
 
     public void Dispose()
     {
-        if(Instances != null && Instances.ContainsKey(_componentId))
+        if(Instances != null)
         {
-            Instances.Remove(_componentId);
+            Instances.TryRemove(_componentId, out _);
         }
     }
 }
