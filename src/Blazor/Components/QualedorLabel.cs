@@ -10,7 +10,7 @@ using System.Web;
 
 namespace Qualedor.Blazor.Components
 {
-    public class QualedorLabel : QualedorFormComponentBase
+    public class QualedorLabel : QualedorFormComponentBase, IDisposable
     {
         [Parameter]
         public string Text
@@ -28,7 +28,7 @@ namespace Qualedor.Blazor.Components
                 if (!ShowTooltip) return null;
 
                 return _tooltipText
-                       ?? Texts?.OrderByDescending(t => t.Length).FirstOrDefault();
+                       ?? Texts?.OrderByDescending(t => t?.Length).FirstOrDefault();
             }
             set => _tooltipText = value;
         }
@@ -96,6 +96,23 @@ namespace Qualedor.Blazor.Components
             LayoutPage.JSEventService.ElementResize += OnElementResize;
 
             Render();
+        }
+
+        protected override void OnParametersSet()
+        {
+            base.OnParametersSet();
+
+            // Texts changed by the parent after the first render are fitted again
+            if (Wrapper != null && !Texts.Contains(CurrentText)) OnElementResize(Wrapper.MainElement.Id);
+        }
+
+        public new void Dispose()
+        {
+            base.Dispose();
+            if (LayoutPage?.JSEventService != null)
+            {
+                LayoutPage.JSEventService.ElementResize -= OnElementResize;
+            }
         }
 
         private async void OnElementResize(string elementId)
