@@ -11,7 +11,7 @@ using Microsoft.JSInterop;
 
 namespace Qualedor.Blazor.Services;
 
-public class QualedorDialogService
+public class QualedorDialogService : IDisposable
 {
     public const string MessageBoxDefaultHeight = "auto";
     public const string DialogDefaultWidth = "40vw";
@@ -33,6 +33,8 @@ public class QualedorDialogService
         Page = page;
         DialogClicked += QualedorDialogService_DialogClicked;
     }
+
+    public void Dispose() => DialogClicked -= QualedorDialogService_DialogClicked;
 
     private void QualedorDialogService_DialogClicked(string guid)
     {

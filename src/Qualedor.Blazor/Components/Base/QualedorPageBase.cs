@@ -85,11 +85,21 @@ namespace Qualedor.Blazor.Components.Base
                 {
                     QualedorDialogService.CloseChildDialogs(DialogId, true);
                 }
+                if (ParentPage?.JSEventService != null)
+                {
+                    ParentPage.JSEventService.ElementResize -= dialogElementResize;
+                }
             }
             else
             {
                 DetachJSEventHandlers();
             }
+            // Its own service leaves the static instances, and its dialog service the static click event
+            if (JSEventService?.Component == this)
+            {
+                JSEventService.Dispose();
+            }
+            _qualedorDialogService?.Dispose();
         }
 
         protected override void OnInitialized()
@@ -151,6 +161,7 @@ namespace Qualedor.Blazor.Components.Base
                 Dialog.ContainedPage = this;
             }
         }
+        private Action<string> dialogElementResize;
         public void SetupJSEventService(bool attachHandlers = true)
         {
             if (attachHandlers)
@@ -159,7 +170,7 @@ namespace Qualedor.Blazor.Components.Base
             }
             if (IsDialog && Dialog is not null)
             {
-                JSEventService.ElementResize += async (string id) =>
+                JSEventService.ElementResize += dialogElementResize = async (string id) =>
                 {
                     if (IsDialog && Dialog is not null)
                     {

@@ -22,7 +22,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
     using Utils = Qualedor.Blazor.Extensions.Utils;
 
     [CascadingTypeParameter(nameof(TItem))]
-    public class QualedorDataGrid<TItem> : QualedorFormComponentBase
+    public class QualedorDataGrid<TItem> : QualedorFormComponentBase, IDisposable
     {
         private bool hasBeenCanceled;
         private bool gridLoaded;
@@ -230,6 +230,16 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             }
 
             if (searchNeededToBeRerendered) ReloadData(false);
+        }
+
+        public new void Dispose()
+        {
+            base.Dispose();
+            if (elementResizeAttached && LayoutPage?.JSEventService != null)
+            {
+                LayoutPage.JSEventService.ElementResize -= OnElementResize;
+                LayoutPage.JSEventService.WindowResize  -= OnWindowResize;
+            }
         }
         
         private void InitializeData()
