@@ -65,8 +65,8 @@ namespace Qualedor.Blazor.Components
                             await JS.Call("resizeAndCenterDialog", dialog);
                             switch (dialogObj.Options.InitialState)
                             {
-                                case DialogState.Minimized: MinimizeDialog(dialogObj); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
-                                case DialogState.Maximized: MaximizeDialog(dialogObj); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
+                                case DialogState.Minimized: MinimizeDialog(dialogObj, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
+                                case DialogState.Maximized: MaximizeDialog(dialogObj, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
                                 default: await JS.Call("makeDialogVisible", dialog); break;
                             }
                             dialogObj.InitializationInfo.PositionInitialized = true;
@@ -131,9 +131,9 @@ namespace Qualedor.Blazor.Components
                 RenderWithoutContent();
             }
         }
-        public void MinimizeDialog(QualedorDialog dialog)
+        public void MinimizeDialog(QualedorDialog dialog, bool force = false)
         {
-            if (dialog.Options.MinimizeButtonEnabled ?? false)
+            if (force || (dialog.Options.MinimizeButtonEnabled ?? false))
             {
                 dialog.State = DialogState.Minimized;
                 RenderWithoutContent();
