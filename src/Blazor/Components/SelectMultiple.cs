@@ -100,12 +100,14 @@ namespace Qualedor.Blazor.Components
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            await JS.InvokeAsync<object>("dropdown.custom_select", uniqueID, string.Join(",", values), multiple);
+            await JS.InvokeAsync<object>("dropdown.custom_select", uniqueID, string.Join(",", values ?? []), multiple);
         }
+
+        private DotNetObjectReference<SelectMultiple<TItem>> dotNetReference;
 
         public void OnChange(ChangeEventArgs e)
         {
-            JS.Call("dropdown.onOptionSelect", DotNetObjectReference.Create(this), uniqueID);
+            JS.Call("dropdown.onOptionSelect", dotNetReference ??= DotNetObjectReference.Create(this), uniqueID);
         }
 
         [JSInvokable("onOptionSelect")]
@@ -118,7 +120,7 @@ namespace Qualedor.Blazor.Components
                 else
                     values?.Clear();
 
-                valuesChanged(values);
+                valuesChanged?.Invoke(values);
 
                 Render();
 
