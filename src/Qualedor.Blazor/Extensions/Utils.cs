@@ -35,7 +35,7 @@ namespace Qualedor.Blazor.Extensions
 
         public static CellValueType GetCellValueType(Type type)
         {
-            var typeCode = Type.GetTypeCode(type);
+            var typeCode = Type.GetTypeCode(type == null ? null : Nullable.GetUnderlyingType(type) ?? type);
             if (typeCode == TypeCode.String) return CellValueType.String;
             if (typeCode == TypeCode.DateTime) return CellValueType.DateTime;
             if (Lists.TypeCodes.Integer.Contains(typeCode)) return CellValueType.Integer;
