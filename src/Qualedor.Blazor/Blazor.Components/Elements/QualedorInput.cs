@@ -197,6 +197,7 @@ namespace Qualedor.Blazor.Components
 
             if (eventInfo.Args.Key == KeyboardButtons.Escape)
             {
+                _typedText = null;
                 if (!CSUtils.NullableEquals(CurrentValue, Value)) SetCurrentValue(Value);
                 UpdateDisplayValue(true);
             }
