@@ -58,7 +58,7 @@ namespace Qualedor.Blazor.Extensions
                     if (printType == Enums.PrintType.PDF)
                         fileExtension = ".pdf";
 
-                    var p = new Process();
+                    using var p = new Process();
                     p.StartInfo = new ProcessStartInfo($"{tempDataDirectory + fileName + fileExtension}") { UseShellExecute = true };
                     p.Start();
                 }
@@ -120,7 +120,7 @@ namespace Qualedor.Blazor.Extensions
                     {
                         var footerRows = footerProperties?.Text.Split("\n");
                         ws.Range(ws.Cell(rowCountOfTable + 1, 1),
-                            ws.Cell(rowCountOfTable + 1 + footerRows.Length, headers.Count)).Merge();
+                            ws.Cell(rowCountOfTable + footerRows.Length, headers.Count)).Merge();
 
 
                         var cell = ws.Cell(rowCountOfTable + 1, 1);
@@ -195,7 +195,7 @@ namespace Qualedor.Blazor.Extensions
                         {
                             var footerRows = footerProperties?.Text.Split("\n");
                             ws.Range(ws.Cell(rowCountOfTable + 1, 1),
-                                ws.Cell(rowCountOfTable + 1 + footerRows.Length, headers.Count)).Merge();
+                                ws.Cell(rowCountOfTable + footerRows.Length, headers.Count)).Merge();
                             ws.Cell(rowCountOfTable + 1, 1).Value = footerProperties?.Text;
                             ws.Cell(rowCountOfTable + 1, 1).Style.Font.Bold = footerProperties.BoldText;
                             ws.Cell(rowCountOfTable + 1, 1).Style.Alignment.Horizontal = footerProperties.HorizontalAlignment;

@@ -1398,8 +1398,9 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
 
                 return GetDefaultCellTemplate(tdCellInfo);
             }
-            catch (Exception)
+            catch (Exception err)
             {
+                JS?.LogError(err);
                 return null;
             }
         }
