@@ -278,7 +278,7 @@ namespace Qualedor.Blazor.Components
             }
 
             builder.OpenComponent<ComponentWrapper>(0);
-            builder.AddComponentParameter(1, "Component", (QualedorComponentBase)this);
+            builder.AddComponentParameter(1, "Component", this);
             builder.AddAttribute(2, "ChildContent", (RenderFragment)(wrapper =>
             {
                 wrapper.OpenComponent<Div>(3);

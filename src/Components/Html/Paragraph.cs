@@ -9,12 +9,12 @@ public class Paragraph : QualedorHtmlComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         builder.OpenComponent<ComponentWrapper>(0);
-        builder.AddComponentParameter(1, "Component", (QualedorComponentBase)this);
+        builder.AddComponentParameter(1, "Component", this);
         builder.AddAttribute(2, "ChildContent", (RenderFragment)(content =>
         {
             content.OpenElement(3, "p");
             content.AddMultipleAttributes(4, evaluatedAttributes);
-            content.AddElementReferenceCapture(5, element => Elements[""] = element);
+            content.AddElementReferenceCapture(5, element => Elements[ELEMENT_KEY] = element);
             content.AddContent(6, ChildContent);
             content.CloseElement();
         }));
