@@ -32,55 +32,55 @@ namespace Qualedor.Blazor.Components
             {
                 for (int i = 0; i < Service.Dialogs.Count; i++)
                 {
-                    QualedorDialog dialogObj = Service.Dialogs[i];
-                    ElementReference dialog = dialogObj.Element;
-                    if (CSUtils.NullableEquals(dialog, default(ElementReference)))
+                    QualedorDialog dialog = Service.Dialogs[i];
+                    ElementReference dialogElement = dialog.Element;
+                    if (CSUtils.NullableEquals(dialogElement, default(ElementReference)))
                     {
                         shouldRender = true;
                     }
                     else
                     {
-                        if (dialogObj.InitializationInfo.ResizeInitialized && dialogObj.State == DialogState.Maximized)
+                        if (dialog.InitializationInfo.ResizeInitialized && dialog.State == DialogState.Maximized)
                         {
-                            await JS.Call("removeDialogResizable", dialog);
-                            dialogObj.InitializationInfo.ResizeInitialized = false;
+                            await JS.Call("removeDialogResizable", dialogElement);
+                            dialog.InitializationInfo.ResizeInitialized = false;
                         }
-                        else if (!dialogObj.InitializationInfo.ResizeInitialized && dialogObj.State != DialogState.Maximized)
+                        else if (!dialog.InitializationInfo.ResizeInitialized && dialog.State != DialogState.Maximized)
                         {
-                            await JS.Call("makeDialogResizable", dialog);
-                            dialogObj.InitializationInfo.ResizeInitialized = true;
+                            await JS.Call("makeDialogResizable", dialogElement);
+                            dialog.InitializationInfo.ResizeInitialized = true;
                         }
-                        if (!dialogObj.InitializationInfo.DragInitialized)
+                        if (!dialog.InitializationInfo.DragInitialized)
                         {
-                            await JS.Call("makeDialogDraggable", dialog, dialogObj.Id.ToString());
-                            dialogObj.InitializationInfo.DragInitialized = true;
+                            await JS.Call("makeDialogDraggable", dialogElement, dialog.Id);
+                            dialog.InitializationInfo.DragInitialized = true;
                         }
-                        if (!dialogObj.InitializationInfo.ClickInitialized)
+                        if (!dialog.InitializationInfo.ClickInitialized)
                         {
-                            await JS.Call("initDialogClick", dialog, dialogObj.Id.ToString());
-                            dialogObj.InitializationInfo.ClickInitialized = true;
+                            await JS.Call("initDialogClick", dialogElement, dialog.Id);
+                            dialog.InitializationInfo.ClickInitialized = true;
                         }
-                        if (!dialogObj.InitializationInfo.PositionInitialized)
+                        if (!dialog.InitializationInfo.PositionInitialized)
                         {
-                            await JS.Call("resizeAndCenterDialog", dialog);
-                            switch (dialogObj.Options.InitialState)
+                            await JS.Call("resizeAndCenterDialog", dialogElement);
+                            switch (dialog.Options.InitialState)
                             {
-                                case DialogState.Minimized: MinimizeDialog(dialogObj, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
-                                case DialogState.Maximized: MaximizeDialog(dialogObj, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialog); }; break;
-                                default: await JS.Call("makeDialogVisible", dialog); break;
+                                case DialogState.Minimized: MinimizeDialog(dialog, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialogElement); }; break;
+                                case DialogState.Maximized: MaximizeDialog(dialog, true); AfterNextRender += async () => { await JS.Call("makeDialogVisible", dialogElement); }; break;
+                                default: await JS.Call("makeDialogVisible", dialogElement); break;
                             }
-                            dialogObj.InitializationInfo.PositionInitialized = true;
+                            dialog.InitializationInfo.PositionInitialized = true;
                         }
-                        if (!dialogObj.InitializationInfo.DialogFocused)
+                        if (!dialog.InitializationInfo.DialogFocused)
                         {
-                            if (!dialogObj.InitializationInfo.DialogInitialized || dialogObj.Options.Blocking == true)
+                            if (!dialog.InitializationInfo.DialogInitialized || dialog.Options.Blocking == true)
                             {
-                                JS.Focus(dialog);
-                                dialogObj.InitializationInfo.DialogFocused = true;
-                                if (!dialogObj.InitializationInfo.DialogInitialized)
+                                JS.Focus(dialogElement);
+                                dialog.InitializationInfo.DialogFocused = true;
+                                if (!dialog.InitializationInfo.DialogInitialized)
                                 {
-                                    dialogObj.InitializationInfo.DialogInitialized = true;
-                                    dialogObj.OnDialogInitialized();
+                                    dialog.InitializationInfo.DialogInitialized = true;
+                                    dialog.OnDialogInitialized();
                                 }
                             }
                         }

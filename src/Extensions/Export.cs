@@ -25,7 +25,7 @@ namespace Qualedor.Blazor.Extensions
             DateTime? startDate = null, 
             DateTime? endDate = null, 
             string reportFooter = null,
-            string dateFormavVisualization = "dd-MM-yyyy")
+            string dateFormatVisualization = "dd-MM-yyyy")
         {
             try
             {
@@ -40,8 +40,8 @@ namespace Qualedor.Blazor.Extensions
                     {
                         Text = $"{reportTitle} \n" +
                                ((startDate.HasValue || endDate.HasValue) ?
-                                   $"за периода от {startDate?.ToString(dateFormavVisualization)} до" +
-                                   $" {endDate?.ToString(dateFormavVisualization)} \n" : ""),
+                                   $"за периода от {startDate?.ToString(dateFormatVisualization)} до" +
+                                   $" {endDate?.ToString(dateFormatVisualization)} \n" : ""),
                         BoldText = true
                     },
                     footerProperties: new Models.ExcelExportFooterProperties
@@ -85,15 +85,15 @@ namespace Qualedor.Blazor.Extensions
 
                     foreach (Models.ExportColumnInfo col in headers)
                     {
-                        var number = col.DisplayName;
+                        var columnName = col.DisplayName;
                         while (true)
                         {
                             try
                             {
-                                dt.Columns.Add(number, col.Value?.GetType() ?? typeof(object));
+                                dt.Columns.Add(columnName, col.Value?.GetType() ?? typeof(object));
                                 break;
                             }
-                            catch (DuplicateNameException) { number += " "; }
+                            catch (DuplicateNameException) { columnName += " "; }
                         }
                     }
 
@@ -162,15 +162,15 @@ namespace Qualedor.Blazor.Extensions
 
                         foreach (Models.ExportColumnInfo col in headers)
                         {
-                            var number = col.DisplayName;
+                            var columnName = col.DisplayName;
                             while (true)
                             {
                                 try
                                 {
-                                    dt.Columns.Add(number, col.Value?.GetType() ?? typeof(object));
+                                    dt.Columns.Add(columnName, col.Value?.GetType() ?? typeof(object));
                                     break;
                                 }
-                                catch (DuplicateNameException) { number += " "; }
+                                catch (DuplicateNameException) { columnName += " "; }
                             }
                         }
 

@@ -346,9 +346,9 @@ namespace Qualedor.Blazor.Components.Base
             // Analyse MouseEventInfo              
             if (eventInfo.Args.UnhandledArgs.ContainsKey("RelatedTarget") && eventInfo.Args.UnhandledArgs["RelatedTarget"] != null)
             {
-                List<JSEventCallStackItem> callStack2 = new List<JSEventCallStackItem> { null };
-                FindComponentsByIds(this, new string[] { eventInfo.Args.UnhandledArgs["RelatedTarget"] }, callStack2);
-                eventInfo.Args.RelatedTargetItem = callStack2[0];
+                List<JSEventCallStackItem> relatedTargetCallStack = new List<JSEventCallStackItem> { null };
+                FindComponentsByIds(this, new string[] { eventInfo.Args.UnhandledArgs["RelatedTarget"] }, relatedTargetCallStack);
+                eventInfo.Args.RelatedTargetItem = relatedTargetCallStack[0];
                 eventInfo.Args.UnhandledArgs.Remove("RelatedTarget");
             }
 
@@ -825,8 +825,6 @@ namespace Qualedor.Blazor.Components.Base
             {
                 OnUnhandledEvent?.Invoke(eventInfo);
             }
-
-            return;
         }
 
         public virtual void HandleMouseOutEvent(JSMouseEventInfo eventInfo)
@@ -841,8 +839,6 @@ namespace Qualedor.Blazor.Components.Base
             {
                 OnUnhandledEvent?.Invoke(eventInfo);
             }
-
-            return;
         }
 
         #endregion
@@ -1129,7 +1125,7 @@ namespace Qualedor.Blazor.Components.Base
         {
             if (this.ParentComponent?.ChildComponents != null && this.ParentComponent.ChildComponents.ContainsKey(this.ComponentId))
             {
-                this.ParentComponent.ChildComponents.Remove(this.ComponentId, out QualedorComponentBase oldValue);
+                this.ParentComponent.ChildComponents.Remove(this.ComponentId, out _);
             }
         }
 
