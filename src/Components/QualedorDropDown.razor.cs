@@ -211,15 +211,9 @@ public partial class QualedorDropDown<TItem> : QualedorDropDown
 
 				foreach (TItem value in values)
 				{
-					var value_value = this.GetItemValue(value);
+					var itemValue = this.GetItemValue(value);
 
-					if (items != null ? items.Any<TItem>((Func<TItem, bool>)(i =>
-					{
-						object itemValue1 = this.GetItemValue(i);
-						object valueValue = value_value;
-
-						return itemValue1.NullableEquals(valueValue);
-					})) : false)
+					if (items != null && items.Any(i => this.GetItemValue(i).NullableEquals(itemValue)))
 						this._selectedItems.Add(value);
 				}
 			}

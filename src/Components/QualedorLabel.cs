@@ -121,10 +121,9 @@ namespace Qualedor.Blazor.Components
 
             var currentText = Text;
             var currentTextWidth = 0.0;
-            double[] textWidths = new double[] { };
 
-            var wrapperWidth = await JS.GetElementCalculatedWidth(Wrapper.MainElement); ;
-            textWidths = await JS.GetTextWidths(Texts.ToArray(), Wrapper.MainElement);
+            var wrapperWidth = await JS.GetElementCalculatedWidth(Wrapper.MainElement);
+            double[] textWidths = await JS.GetTextWidths(Texts.ToArray(), Wrapper.MainElement);
 
             Lines = 1;
 

@@ -126,17 +126,17 @@ namespace Qualedor.Blazor.Components
 
                 await update.InvokeAsync("Hello from ChildComponent");
 
-                return await Task.FromResult<bool>(true);
+                return true;
             }
             catch
             {
-                return await Task.FromResult<bool>(false);
+                return false;
             }
         }
 
         public async void SelectNextOption()
         {
-            await JS.Call($"selectOption", SelectElement, LastSelectedIndex);
+            await JS.Call("selectOption", SelectElement, LastSelectedIndex);
 
             Render();
         }

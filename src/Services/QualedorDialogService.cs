@@ -107,7 +107,7 @@ public class QualedorDialogService : IDisposable
         dialog.Options.Content = builder =>
         {
             builder.OpenComponent<TComponent>(0);
-            builder.AddAttribute(1, "DialogId", dialog.Id.ToString());
+            builder.AddAttribute(1, "DialogId", dialog.Id);
             if (attributes != null)
             {
                 foreach (var attribute in attributes)
@@ -340,7 +340,7 @@ public class QualedorDialogService : IDisposable
         };
 
         dialog.Options.InitialWidth ??= $"calc({optimalWideCharCount} * 1.25rem + 3rem + 40px)";
-        dialog.Options.InitialHeight ??= DialogDefaultHeight;
+        dialog.Options.InitialHeight ??= MessageBoxDefaultHeight;
 
         // Blocking defaults to true, cause message box's are blocking.
         dialog.Options.Blocking ??= true;
@@ -472,7 +472,7 @@ public class QualedorDialogService : IDisposable
 
     public void CloseAllDialogs()
     {
-        foreach (var dialog in new List<QualedorDialog>(Dialogs.Where(d => true)))
+        foreach (var dialog in new List<QualedorDialog>(Dialogs))
         {
             Close(dialog, false);
         }
@@ -581,8 +581,6 @@ public class QualedorDialogService : IDisposable
         if (!page.IsSubclassOf(typeof(QualedorPageBase)))
             return null;
 
-        var resultString = page.GetProperty("PageDialogTitle")?.GetValue(null)?.ToString() ?? page.GetProperty("MenuName")?.GetValue(null)?.ToString();
-
-        return resultString;
+        return page.GetProperty("PageDialogTitle")?.GetValue(null)?.ToString() ?? page.GetProperty("MenuName")?.GetValue(null)?.ToString();
     }
 }

@@ -76,11 +76,7 @@ namespace Qualedor.Blazor.Components.Base
         protected override void OnInitialized()
         {
             RefreshMenuItems(false);
-            OnEvent = new Action<JSEventInfo>(e =>
-            {
-                e.StopPropagation();
-                return;
-            });
+            OnEvent = e => e.StopPropagation();
             base.OnInitialized();
         }
 
@@ -106,11 +102,10 @@ namespace Qualedor.Blazor.Components.Base
         {
             get
             {
-                var result = new List<MenuItem>
+                return new List<MenuItem>
                 {
                     new("Меню", (string)null, MenuItems.ToArray())
                 };
-                return result;
             }
         }
         private List<MenuItem> GetAllMenuItems(List<MenuItem> startingMenuItems, string path = "Меню")

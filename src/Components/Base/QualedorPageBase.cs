@@ -104,11 +104,7 @@ namespace Qualedor.Blazor.Components.Base
 
         protected override void OnInitialized()
         {
-            OnEvent = new Action<JSEventInfo>(e =>
-            {
-                e.StopPropagation();
-                return;
-            });
+            OnEvent = e => e.StopPropagation();
             base.OnInitialized();
         }
         public ValueTuple<double, double> _size;
@@ -124,9 +120,7 @@ namespace Qualedor.Blazor.Components.Base
             get { return _size; }
             set
             {
-                var oldVal = _size;
-                var newVal = value;
-                if (oldVal.Item1 != newVal.Item1 || oldVal.Item2 != newVal.Item2)
+                if (_size != value)
                 {
                     _size = value;
                     Render("Size changed");
@@ -188,14 +182,12 @@ namespace Qualedor.Blazor.Components.Base
             ResponsiveSize startSize = ResponsiveSize.XS,
             ResponsiveSize endSize = ResponsiveSize.XL)
         {
-            var sizeModInt = (int)SizeModifier;
-            var startSizeInt = (int)startSize;
-            var endSizeInt = (int)endSize;
-            if ((sizeModInt >= startSizeInt && sizeModInt <= endSizeInt))
+            var sizeModifier = SizeModifier;
+            if (sizeModifier >= startSize && sizeModifier <= endSize)
             {
                 if (PrintMode)
                 {
-                    return printVal != null ? printVal : val;
+                    return printVal ?? val;
                 }
                 else
                 {

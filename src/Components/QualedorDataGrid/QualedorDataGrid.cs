@@ -135,9 +135,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
         public List<Column>         Columns        { get; set; } = new ();
         public List<Column>         VisibleColumns => Columns.Where(c => c.IsAvailable && c.IsVisible).ToList();
         public Dictionary<string, Dictionary<string, Cell>> Cells          { get; private set; } = new ();
-        public Dictionary<string, Sort> Sorting { get; set; } = new ()
-        {
-        };
+        public Dictionary<string, Sort> Sorting { get; set; } = new ();
         public List<Filter> Filters { get; set; } = new List<Filter> {new () { Title = "Съдържа", Predicate = (cellInfo, value) => value == null || (cellInfo.Column.ValueDefaultFormat?.Invoke(cellInfo)?.ToString()?.Contains(value.ToString(), StringComparison.OrdinalIgnoreCase) ?? false) }};
 
         public int CurrentPage
@@ -151,8 +149,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             get => CurrentPage + 1;
             set
             {
-                CurrentPage = value;
-                CurrentPage        = Math.Min(GetPageCount(), Math.Max(1, value)) - 1;
+                CurrentPage = Math.Min(GetPageCount(), Math.Max(1, value)) - 1;
             }
         }
         [Parameter] public Func<List<TItem>, TItem> InitialSelectedItem { get; set; }
@@ -629,11 +626,10 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
                 
                 List<Column> visibleColumnsWithRemainingWidth = VisibleColumns.Where(column => column.Width.Type == ColumnWidthType.Remaining || (column.Width.Type == ColumnWidthType.Default && DefaultColumnWidth.Type == ColumnWidthType.Remaining)).ToList();
 
-                List<ElementReference> unavailableHeadersToSetWidth   = visibleColumnsWithRemainingWidth.Where(column => Headers.ContainsKey(column.Id)).Select(column => Headers[column.Id]).ToList();
-                IEnumerable<object>    columnRemainingWithoutIndex    = visibleColumnsWithRemainingWidth.Select(column => column.Width.Type == ColumnWidthType.Default ? DefaultColumnWidth.Value : column.Width.Value);
+                List<ElementReference> headersWithRemainingWidth = visibleColumnsWithRemainingWidth.Where(column => Headers.ContainsKey(column.Id)).Select(column => Headers[column.Id]).ToList();
+                IEnumerable<object>    remainingWidthValues      = visibleColumnsWithRemainingWidth.Select(column => column.Width.Type == ColumnWidthType.Default ? DefaultColumnWidth.Value : column.Width.Value);
 
-                List<ElementReference> availableHeadersToSetWidth = headersToSetWidth;
-                await JS.Call("setColumnsRemainingWidth", unavailableHeadersToSetWidth, columnRemainingWithoutIndex, WrapperComponent.MainElement, availableHeadersToSetWidth);
+                await JS.Call("setColumnsRemainingWidth", headersWithRemainingWidth, remainingWidthValues, WrapperComponent.MainElement, headersToSetWidth);
             }
         }
 
@@ -1284,7 +1280,7 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
                 pageSize.OpenComponent<RadzenNumeric<int?>>(4);
                 pageSize.AddAttribute(5, "style", "width: 6em; overflow: visible;");
                 pageSize.AddAttribute(6, "Placeholder", "Всички");
-                pageSize.AddAttribute(8, "Value", (object)PageSizeInternal);
+                pageSize.AddAttribute(8, "Value", PageSizeInternal);
                 pageSize.AddAttribute(9, "ValueChanged", EventCallback.Factory.Create<int?>(this, args => { PageSizeInternal = (args.HasValue && args.Value >= 0) ? args.Value : null; LoadPage(CurrentPage); }));
                 pageSize.CloseComponent();
             }));
@@ -1405,9 +1401,8 @@ namespace Qualedor.Blazor.Components.QualedorDataGrid
             }
         }
 
-        public RenderFragment<CellInfo> GetDefaultCellTemplate(CellInfo context)
+        public RenderFragment<CellInfo> GetDefaultCellTemplate(CellInfo tdCellInfo)
         {
-            CellInfo      tdCellInfo     = context;
             Type          propertyType   = tdCellInfo.Item.ItemReference.GetType().GetProperty(tdCellInfo.Column.Property)?.PropertyType;
             Type          underlyingType = Nullable.GetUnderlyingType(propertyType) ?? propertyType;
             CellValueType cellValueType  = Utils.GetCellValueType(underlyingType);

@@ -255,10 +255,9 @@ public class QualedorDataGridColumn<TItem> : ComponentBase, IDisposable
         get => _minValue;
         set
         {
-            object newMinValue = value;
-            if (!CSUtils.NullableEquals(newMinValue, _minValue))
+            if (!CSUtils.NullableEquals(value, _minValue))
             {
-                _minValue = newMinValue;
+                _minValue = value;
             }
         }
     }
@@ -271,10 +270,9 @@ public class QualedorDataGridColumn<TItem> : ComponentBase, IDisposable
         get => _maxValue;
         set
         {
-            object newMaxValue = value;
-            if (!CSUtils.NullableEquals(newMaxValue, _maxValue))
+            if (!CSUtils.NullableEquals(value, _maxValue))
             {
-                _maxValue = newMaxValue;
+                _maxValue = value;
             }
         }
     }
