@@ -1,23 +1,8 @@
-using Qualedor.Blazor.Components.Base;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Rendering;
-
 namespace Qualedor.Blazor.Components.Html;
 
-public class TableRow : QualedorHtmlComponentBase
+/// <summary>
+/// The same <c>tr</c> element as <see cref="Tr"/>, under its longer name.
+/// </summary>
+public class TableRow : Tr
 {
-    protected override void BuildRenderTree(RenderTreeBuilder builder)
-    {
-        builder.OpenComponent<ComponentWrapper>(0);
-        builder.AddComponentParameter(1, "Component", this);
-        builder.AddAttribute(2, "ChildContent", (RenderFragment)(content =>
-        {
-            content.OpenElement(3, "tr");
-            content.AddMultipleAttributes(4, evaluatedAttributes);
-            content.AddElementReferenceCapture(5, element => Elements[ELEMENT_KEY] = element);
-            content.AddContent(6, ChildContent);
-            content.CloseElement();
-        }));
-        builder.CloseComponent();
-    }
 }
